@@ -136,7 +136,7 @@ namespace Valsanex.FileCommunicator
             int nShareNo = BitConverter.ToInt32(reqBytes, 5);
 
             mCurrentShareNo = nShareNo;
-            SetCurrentDir(nSessionId, mServerTopDirArr[mCurrentShareNo].TrimEnd('\\') + "\\");
+            SetCurrentDir(nSessionId, mServerTopDirArr[mCurrentShareNo].TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
 
             var strFileNames = Program.JoinString(mSessionDict[nSessionId].FileNames, ";");
             return Encoding.UTF8.GetBytes(strFileNames);
@@ -189,8 +189,8 @@ namespace Valsanex.FileCommunicator
             var nSessionId = CheckSessionId(reqBytes, 1);
             int nPathLen = BitConverter.ToInt32(reqBytes, 5);
             var strDestPath = Encoding.UTF8.GetString(reqBytes, 9, nPathLen);
-            var strBaseDir = mServerTopDirArr[mCurrentShareNo].TrimEnd('\\') + "\\"; // "C:\"
-            var strNewDir = Path.Combine(strBaseDir, strDestPath.Trim('/').Replace("/", "\\"));
+            var strBaseDir = mServerTopDirArr[mCurrentShareNo].TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; // "C:\"
+            var strNewDir = Path.Combine(strBaseDir, strDestPath.Trim('/').Replace('/', Path.DirectorySeparatorChar));
 
             if (!Directory.Exists(strNewDir))
                 return Encoding.UTF8.GetBytes("<<<NG>>>");

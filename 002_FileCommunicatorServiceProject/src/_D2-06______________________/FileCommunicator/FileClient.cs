@@ -1,5 +1,5 @@
 using Valsanex.Tool.Net;
-using Valsanex.Tool.Net.ZipTcpClient;
+using static Valsanex.Tool.Net.ZipTcpClient;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -424,7 +424,7 @@ namespace Valsanex.FileCommunicator
 
         public int CheckUploadFiles(string strBaseDir, ICollection<string> strFileNames, bool isOverwriteMode)
         {
-            var fileNames = strFileNames.Select(name => name.Substring(strBaseDir.Length).Trim('\\')).ToArray();
+            var fileNames = strFileNames.Select(name => name.Substring(strBaseDir.Length).Trim(Path.DirectorySeparatorChar)).ToArray();
             var strNames = Program.JoinString(fileNames, ";");
             if (isOverwriteMode)
             {
@@ -444,7 +444,7 @@ namespace Valsanex.FileCommunicator
         {
             var stopwatch = new Stopwatch();
             stopwatch.Start();
-            var fileNames = strFileNames.Select(name => name.Substring(strBaseDir.Length).Trim('\\')).ToArray();
+            var fileNames = strFileNames.Select(name => name.Substring(strBaseDir.Length).Trim(Path.DirectorySeparatorChar)).ToArray();
             var nUploadFilesCnt = strFileNames.Count;
             long nTotalUploadSize = 0;
             int nFileIdx = -1;
