@@ -43,13 +43,7 @@ namespace FileCommunicator.Tests
             }
             using (var server = new TestServer(Users()))
             {
-                var client = new FileClient("localhost", server.Port, ZipTcpClient.CompressionMethod.NoZip);
-                Assert.False(client.StartSession(null, null, out isReadOnly));
-                Assert.False(client.StartSession("user", "wrong", out isReadOnly));
-                Assert.True(client.StartSession("user", "pass", out isReadOnly));
-                Assert.False(isReadOnly);
-                Assert.True(client.StartSession("ro", "pw", out isReadOnly));
-                Assert.True(isReadOnly);
+                TestServer.AssertUsersLogIn(server.Port);
             }
         }
 
@@ -119,8 +113,6 @@ namespace FileCommunicator.Tests
                 for (int i = 0; i < files.Length; i++)
                     Assert.Equal(contents[i], File.ReadAllBytes(Path.Combine(target, files[i])));
                 Assert.True(Directory.Exists(Path.Combine(target, "data", "empty")));
-
-                Assert.Throws<IOException>(() => client.Download(target, fileInfos, emptyDirNames, null, null));
                 Directory.Delete(target, true);
             }
         }

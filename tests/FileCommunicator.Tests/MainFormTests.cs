@@ -1,13 +1,9 @@
 extern alias desktop;
 
-using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using Valsanex.FileCommunicator;
 using Valsanex.Tool;
-using Valsanex.Tool.Net;
 using Xunit;
 using MainForm = desktop::Valsanex.FileCommunicator.MainForm;
 
@@ -59,13 +55,7 @@ namespace FileCommunicator.Tests
                 Find<TextBox>(form, "textBoxUserInfo").Text = "user/pass\r\nro:readonly/pw";
                 Assert.Equal(0, ClickStart(form));
 
-                var client = new FileClient("localhost", port, ZipTcpClient.CompressionMethod.NoZip);
-                bool isReadOnly;
-                Assert.False(client.StartSession("user", "wrong", out isReadOnly));
-                Assert.True(client.StartSession("user", "pass", out isReadOnly));
-                Assert.False(isReadOnly);
-                Assert.True(client.StartSession("ro", "pw", out isReadOnly));
-                Assert.True(isReadOnly);
+                var client = TestServer.AssertUsersLogIn(port);
                 Assert.Equal(new[] { "Docs" }, client.GetShareNames());
 
                 ClickStart(form);

@@ -1,10 +1,8 @@
-using System;
 using System.IO;
 using System.Reflection;
 using System.Net.Sockets;
 using System.Linq;
 using Valsanex.FileCommunicator;
-using Valsanex.Tool.Net;
 using Xunit;
 
 namespace FileCommunicator.Tests
@@ -26,13 +24,7 @@ namespace FileCommunicator.Tests
             Call(service, "OnStart", new object[] { new string[0] });
             try
             {
-                var client = new FileClient("localhost", 47321, ZipTcpClient.CompressionMethod.NoZip);
-                bool isReadOnly;
-                Assert.False(client.StartSession("user", "wrong", out isReadOnly));
-                Assert.True(client.StartSession("guest", "guest", out isReadOnly));
-                Assert.True(isReadOnly);
-                Assert.True(client.StartSession("user", "pass", out isReadOnly));
-                Assert.False(isReadOnly);
+                var client = TestServer.AssertUsersLogIn(47321);
                 Assert.Equal(new[] { "Main" }, client.GetShareNames());
                 Assert.Equal(new[] { "served.txt" }, client.GetFileNames().Select(info => info.FileName));
             }

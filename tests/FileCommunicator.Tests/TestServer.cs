@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using Valsanex.FileCommunicator;
 using Valsanex.Tool.Net;
+using Xunit;
 
 namespace FileCommunicator.Tests
 {
@@ -42,6 +43,22 @@ namespace FileCommunicator.Tests
             bool isReadOnly;
             if (!client.StartSession(user, password, out isReadOnly))
                 throw new InvalidOperationException("login refused");
+            return client;
+        }
+
+        /// <summary>
+        /// Checks the users "user/pass" and "ro:readonly/pw" of a server on the port.
+        /// </summary>
+        public static FileClient AssertUsersLogIn(int port)
+        {
+            var client = new FileClient("localhost", port, ZipTcpClient.CompressionMethod.NoZip);
+            bool isReadOnly;
+            Assert.False(client.StartSession(null, null, out isReadOnly));
+            Assert.False(client.StartSession("user", "wrong", out isReadOnly));
+            Assert.True(client.StartSession("ro", "pw", out isReadOnly));
+            Assert.True(isReadOnly);
+            Assert.True(client.StartSession("user", "pass", out isReadOnly));
+            Assert.False(isReadOnly);
             return client;
         }
 
