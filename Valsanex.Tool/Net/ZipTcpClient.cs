@@ -48,7 +48,7 @@ namespace Valsanex.Tool.Net
         /// </summary>
         public void SendAsync(byte[] request, object asyncState, Action<object, byte[]> callback, Action<object, Exception> onException, int nRetryCnt, bool noZip = false)
         {
-            var thread = new Thread(() =>
+            StartThread(() =>
             {
                 try
                 {
@@ -61,8 +61,6 @@ namespace Valsanex.Tool.Net
                     onException(asyncState, ex);
                 }
             });
-            thread.IsBackground = true;
-            thread.Start();
         }
 
         private byte[] Send(byte[] request, int nRetryCnt, CompressionMethod responseMethod, CompressionMethod requestMethod)
@@ -145,6 +143,13 @@ namespace Valsanex.Tool.Net
                 gzipStream.CopyTo(outputStream);
                 return outputStream.ToArray();
             }
+        }
+
+        internal static void StartThread(ThreadStart start)
+        {
+            var thread = new Thread(start);
+            thread.IsBackground = true;
+            thread.Start();
         }
 
         internal static byte[] ReadBytes(Stream stream, int nLength)

@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using static Valsanex.Tool.Net.ZipTcpClient;
 
 namespace Valsanex.Tool.Net
@@ -91,13 +90,6 @@ namespace Valsanex.Tool.Net
             {
                 // 切断されたクライアント
             }
-        }
-
-        private static void StartThread(ThreadStart start)
-        {
-            var thread = new Thread(start);
-            thread.IsBackground = true;
-            thread.Start();
         }
 
         protected virtual byte[] AddonCompress(byte[] bytes)
