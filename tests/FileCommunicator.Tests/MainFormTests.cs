@@ -1,5 +1,6 @@
 extern alias desktop;
 
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -24,21 +25,21 @@ namespace FileCommunicator.Tests
         /// </summary>
         static int ClickStart(Form form)
         {
-            int dialogs = 0;
+            var dialogs = new HashSet<Form>();
             using (var timer = new Timer { Interval = 100 })
             {
                 timer.Tick += (sender, e) =>
                 {
                     foreach (var dialog in Application.OpenForms.Cast<Form>().Where(open => open != form).ToArray())
                     {
-                        dialogs++;
+                        dialogs.Add(dialog);
                         dialog.Close();
                     }
                 };
                 timer.Start();
                 Find<Button>(form, "buttonStart").PerformClick();
             }
-            return dialogs;
+            return dialogs.Count;
         }
 
         [Fact]

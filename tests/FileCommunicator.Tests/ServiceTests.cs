@@ -24,7 +24,7 @@ namespace FileCommunicator.Tests
             Call(service, "OnStart", new object[] { new string[0] });
             try
             {
-                var client = TestServer.AssertUsersLogIn(47321);
+                var client = TestServer.AssertUsersLogIn(31321);
                 Assert.Equal(new[] { "Main" }, client.GetShareNames());
                 Assert.Equal(new[] { "served.txt" }, client.GetFileNames().Select(info => info.FileName));
             }
@@ -33,7 +33,7 @@ namespace FileCommunicator.Tests
                 Call(service, "OnStop");
                 Directory.Delete(share, true);
             }
-            Assert.Throws<SocketException>(() => new TcpClient("localhost", 47321));
+            Assert.Throws<SocketException>(() => new TcpClient("localhost", 31321));
         }
     }
 }
