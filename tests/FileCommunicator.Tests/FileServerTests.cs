@@ -85,8 +85,15 @@ namespace FileCommunicator.Tests
                 var client = server.Login();
 
                 Assert.Equal(new[] { "Share0", "Share1" }, client.GetShareNames());
+                var other = server.Login();
                 Assert.Equal(new[] { "second.txt" }, Names(client.ChangeShareNo(1)));
                 Assert.Equal(new[] { "second.txt" }, Names(client.GetFileNames()));
+
+                bool noAccess;
+                Assert.Empty(other.ChangeDirTo("/", out noAccess));
+                Assert.Throws<ZipTcpServer.ServerException>(() => other.ChangeShareNo(2));
+                Assert.Empty(other.ChangeDirTo("/", out noAccess));
+                Assert.Empty(server.Login().GetFileNames());
             }
         }
 
@@ -156,6 +163,12 @@ namespace FileCommunicator.Tests
 
                 Assert.Equal(big, File.ReadAllBytes(Path.Combine(server.Share(), "big.bin")));
                 Assert.Equal(small, File.ReadAllBytes(Path.Combine(server.Share(), "small.txt")));
+
+                var baseDir = Directory.CreateDirectory(Path.Combine(local, "base")).FullName;
+                var outside = new[] { Path.Combine(baseDir, "..", "small.txt") };
+                Assert.Throws<ZipTcpServer.ServerException>(() => client.CheckUploadFiles(baseDir, outside, false));
+                Assert.Throws<ZipTcpServer.ServerException>(() => client.Upload(baseDir, outside, null, null));
+                Assert.False(File.Exists(Path.Combine(server.Root, "small.txt")));
                 Directory.Delete(local, true);
             }
         }
@@ -183,6 +196,8 @@ namespace FileCommunicator.Tests
                 var client = server.Login();
                 Assert.Equal(0, client.CreateDir(new[] { "new" }));
                 Assert.True(Directory.Exists(Path.Combine(server.Share(), "new")));
+                Assert.Equal(1, client.CreateDir(new[] { Path.Combine("..", "outside") }));
+                Assert.False(Directory.Exists(Path.Combine(server.Root, "outside")));
             }
         }
 
@@ -200,6 +215,8 @@ namespace FileCommunicator.Tests
                 Assert.Equal(0, client.Rename(index, "c.txt"));
                 Assert.Equal("a", File.ReadAllText(Path.Combine(server.Share(), "c.txt")));
                 Assert.Equal(2, client.Rename(index, "b.txt"));
+                Assert.Equal(1, client.Rename(index, Path.Combine("..", "c.txt")));
+                Assert.True(File.Exists(Path.Combine(server.Share(), "c.txt")));
                 Assert.Equal(0, client.Rename(IndexOf(client, "dir"), "folder"));
                 Assert.True(Directory.Exists(Path.Combine(server.Share(), "folder")));
             }

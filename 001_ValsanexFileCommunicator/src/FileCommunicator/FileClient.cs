@@ -109,6 +109,7 @@ namespace Valsanex.FileCommunicator
                 long nRemovedSize = 0;
                 nRemoveCnt = 0;
 
+                lock (groupQueue)
                 for (int i = groupQueue.Count - 1; i >= 0; i--)
                 {
                     if (groupQueue[i].Exception != null)
@@ -364,7 +365,7 @@ namespace Valsanex.FileCommunicator
 
             // 送信処理したグループファイルを格納する List。直近のものファイルのみ格納する
             List<GroupQueueItem> groupQueue = new List<GroupQueueItem>();
-            Func<int, GroupQueueItem> getGroupQueueItem = idx => groupQueue.Where(item => item.FileIdx == idx).FirstOrDefault();
+            Func<int, GroupQueueItem> getGroupQueueItem = idx => { lock (groupQueue) return groupQueue.Where(item => item.FileIdx == idx).FirstOrDefault(); };
 
             for (int j = 0; j < nFileNum; j++)
             {
@@ -379,11 +380,15 @@ namespace Valsanex.FileCommunicator
                     // グループ親の場合、全ファイルのダウンロードを要求し、中身の分解までは内部で実施。
                     if (fileInfo.IsGroupParent)
                     {
+                        lock (groupQueue)
+                        {
+                            groupQueue.Add(new GroupQueueItem() { FileIdx = j });
+                        }
                         GetDownloadGroupData(j, fileInfoList.Select(info=>info.FileName).ToList(), (fileIdx, fileNames, groupData) =>
                             {
                                 for (int k = 0; k < fileNames.Count; k++)
                                 {
-                                    var filePath = Path.Combine(strDownloadDir, fileNames[k]);
+                                    var filePath = CombineDownloadPath(strDownloadDir, fileNames[k]);
                                     var parentDir = Path.GetDirectoryName(filePath);
                                     if (!Directory.Exists(parentDir))
                                     {
@@ -401,7 +406,6 @@ namespace Valsanex.FileCommunicator
                             {
                                 getGroupQueueItem((int)param).Exception = ex;
                             });
-                        groupQueue.Add(new GroupQueueItem() { FileIdx = j });
 
                         while (groupQueue.Count > 10)
                         {
@@ -454,7 +458,7 @@ namespace Valsanex.FileCommunicator
                         }
                     };
 
-                    var filePath = Path.Combine(strDownloadDir, fileInfo.FileName);
+                    var filePath = CombineDownloadPath(strDownloadDir, fileInfo.FileName);
                     var parentDir = Path.GetDirectoryName(filePath);
                     if (!Directory.Exists(parentDir))
                     {
@@ -528,7 +532,7 @@ namespace Valsanex.FileCommunicator
 
             foreach (var strDirName in strDirNames)
             {
-                var dirName = Path.Combine(strDownloadDir, strDirName);
+                var dirName = CombineDownloadPath(strDownloadDir, strDirName);
                 if (!Directory.Exists(dirName))
                 {
                     Directory.CreateDirectory(dirName);
@@ -542,7 +546,7 @@ namespace Valsanex.FileCommunicator
         public int CheckUploadFiles(string strBaseDir, ICollection<string> strFileNames, bool isOverwriteMode)
         {
             var strFileNameInfo = strFileNames
-                .Select(name => name.Substring(strBaseDir.Length).Trim('\\')).ToArray();
+                .Select(name => name.Substring(strBaseDir.Length).Trim(Path.DirectorySeparatorChar)).ToArray();
             var strFileNameInfoPath = Program.JoinString(strFileNameInfo, ";");
 
             if (isOverwriteMode)
@@ -569,7 +573,7 @@ namespace Valsanex.FileCommunicator
             sw.Start();
 
             var strRelativeFileNameArr = strFileNames
-                .Select(name=>name.Substring(strBaseDir.Length).Trim('\\')).ToArray();
+                .Select(name=>name.Substring(strBaseDir.Length).Trim(Path.DirectorySeparatorChar)).ToArray();
             var nFileNum = strFileNames.Count;
 
             long nTotalUploadSize = 0;
@@ -744,6 +748,23 @@ namespace Valsanex.FileCommunicator
             var result = BitConverter.ToInt32(bytes, 0);
 
             return result;
+        }
+
+        /// <summary>
+        /// サーバから受け取った名前をダウンロード先フォルダと結合する。フォルダの外を指す名前は例外。
+        /// </summary>
+        private static string CombineDownloadPath(string strDownloadDir, string strName)
+        {
+            var strBaseFullPath = Path.GetFullPath(string.IsNullOrEmpty(strDownloadDir) ? "." : strDownloadDir)
+                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            var strFullPath = Path.GetFullPath(Path.Combine(strBaseFullPath + Path.DirectorySeparatorChar, strName))
+                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            if (!string.Equals(strFullPath, strBaseFullPath, StringComparison.OrdinalIgnoreCase)
+                && !strFullPath.StartsWith(strBaseFullPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new IOException("Invalid file name: " + strName);
+            }
+            return Path.Combine(strDownloadDir, strName);
         }
 
         /// <summary>

@@ -376,8 +376,8 @@ namespace Valsanex.FileCommunicator
                                     mAutoLoginInfo = null;
                                 }
                             }
-                            mReadOnly = isReadOnly;
                         }
+                        mReadOnly = isReadOnly;
 
                         // ファイルリスト表示
                 { // 最初は多分空
@@ -977,6 +977,11 @@ Application.DoEvents();  // ないと progressBar表示が開始するときし�
             var strCurDir = labelCurrentDir.Text;
             var noAccess = false;
             var fi = mFileClient.ChangeDirTo( strCurDir, out noAccess );
+            if( noAccess )
+            {
+                MessageBoxUtil.ShowCenter( this, "アクセスできません。", Text, MessageBoxButtons.OK, MessageBoxIcon.Error );
+                return;
+            }
             listViewFiles.Items.Clear();
             listViewFiles.Items.Add( CreateListViewItem( ".." ) );
             foreach( var item in fi )
@@ -1016,6 +1021,7 @@ Application.DoEvents();  // ないと progressBar表示が開始するときし�
                 if( ret == 1 ) // サーバで読み取り専用で上書きできない
                 {
                     MessageBoxUtil.ShowCenter( this, "ファイルを変更できません。", Text, MessageBoxButtons.OK, MessageBoxIcon.Error );
+                    return;
                 }
             }
 

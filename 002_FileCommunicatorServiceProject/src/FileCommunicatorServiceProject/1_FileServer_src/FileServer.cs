@@ -23,7 +23,6 @@ namespace Valsanex.FileCommunicator
         string[] mShareNames;
         string[] mServerTopDirArr;
         Dictionary<string, UserInfo> mUserInfoDict;
-        int mCurrentShareNo;
 
         public FileServer(int nPort, string[] strShareNames, string[] strServerTopDirArr, Dictionary<string, UserInfo> userInfoDict)
         {
@@ -115,7 +114,7 @@ namespace Valsanex.FileCommunicator
             if (mNextSessionIdIdx >= mSessionIdArr.Length)
                 mNextSessionIdIdx = 0;
 
-            SetCurrentDir(nSessionId, mServerTopDirArr[mCurrentShareNo]);
+            SetCurrentDir(nSessionId, mServerTopDirArr[0]);
 
             byte[] idBytes = new byte[5];
             Array.Copy(BitConverter.GetBytes(nSessionId), 0, idBytes, 0, 4);
@@ -135,8 +134,8 @@ namespace Valsanex.FileCommunicator
             var nSessionId = CheckSessionId(reqBytes, 1);
             int nShareNo = BitConverter.ToInt32(reqBytes, 5);
 
-            mCurrentShareNo = nShareNo;
-            SetCurrentDir(nSessionId, mServerTopDirArr[mCurrentShareNo].TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
+            SetCurrentDir(nSessionId, mServerTopDirArr[nShareNo].TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
+            mSessionDict[nSessionId].CurrentShareNo = nShareNo;
 
             var strFileNames = Program.JoinString(mSessionDict[nSessionId].FileNames, ";");
             return Encoding.UTF8.GetBytes(strFileNames);
@@ -169,7 +168,7 @@ namespace Valsanex.FileCommunicator
                 strNewDir = Path.Combine(mSessionDict[nSessionId].CurrentDir, strName);
             }
 
-            if (!strNewDir.StartsWith(mServerTopDirArr[mCurrentShareNo].TrimEnd('\\')))
+            if (!strNewDir.StartsWith(mServerTopDirArr[mSessionDict[nSessionId].CurrentShareNo].TrimEnd('\\')))
                 return Encoding.UTF8.GetBytes("<<<NG>>>");
 
             if (!Directory.Exists(strNewDir))
@@ -189,10 +188,10 @@ namespace Valsanex.FileCommunicator
             var nSessionId = CheckSessionId(reqBytes, 1);
             int nPathLen = BitConverter.ToInt32(reqBytes, 5);
             var strDestPath = Encoding.UTF8.GetString(reqBytes, 9, nPathLen);
-            var strBaseDir = mServerTopDirArr[mCurrentShareNo].TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; // "C:\"
+            var strBaseDir = mServerTopDirArr[mSessionDict[nSessionId].CurrentShareNo].TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; // "C:\"
             var strNewDir = Path.Combine(strBaseDir, strDestPath.Trim('/').Replace('/', Path.DirectorySeparatorChar));
 
-            if (!Directory.Exists(strNewDir))
+            if (!Directory.Exists(strNewDir) || !IsInShare(nSessionId, strNewDir))
                 return Encoding.UTF8.GetBytes("<<<NG>>>");
 
             if (strNewDir.Contains(".."))
@@ -301,6 +300,9 @@ namespace Valsanex.FileCommunicator
             foreach (var fileName in fileNames)
             {
                 string fullName = Path.Combine(mSessionDict[nSessionId].CurrentDir, fileName);
+                if (!IsInShare(nSessionId, fullName))
+                    throw new ZipTcpServer.ServerException(-2);
+
                 if (File.Exists(fullName))
                 {
                     if (bOverWrite)
@@ -365,6 +367,8 @@ namespace Valsanex.FileCommunicator
                     int nStartIdx = mSessionDict[nSessionId].UploadSavingIdx;
                     string strPath = Path.Combine(mSessionDict[nSessionId].CurrentDir,
                                                   mSessionDict[nSessionId].UploadFileName);
+                    if (!IsInShare(nSessionId, strPath))
+                        throw new ZipTcpServer.ServerException(-2);
 
                     for (int i = nStartIdx; i < nblockCnt; i++)
                     {
@@ -432,6 +436,9 @@ namespace Valsanex.FileCommunicator
             foreach (var folderName in folderNames)
             {
                 string fullName = Path.Combine(mSessionDict[nSessionId].CurrentDir, folderName);
+                if (!IsInShare(nSessionId, fullName))
+                    return BitConverter.GetBytes(1);
+
                 if (!Directory.Exists(fullName))
                 {
                     try
@@ -459,6 +466,9 @@ namespace Valsanex.FileCommunicator
             bool bIsFolder = mSessionDict[nSessionId].FileNames[nFileIdx].StartsWith("<");
             string strCurFullName = mSessionDict[nSessionId].GetFullName(nFileIdx);
             string strNewFullName = Path.Combine(mSessionDict[nSessionId].CurrentDir, strNewName);
+            if (!IsInShare(nSessionId, strNewFullName))
+                return BitConverter.GetBytes(1);
+
             if (bIsFolder)
             {
                 if (Directory.Exists(strNewFullName))
@@ -527,8 +537,17 @@ namespace Valsanex.FileCommunicator
             mSessionDict[nSessionId].FileNames.AddRange(new DirectoryInfo(strCurrentDir).GetFiles().Select((info) => info.Name + "|" + info.Length + "|" + info.LastWriteTime.Ticks));
         }
 
+        private bool IsInShare(int nSessionId, string strPath)
+        {
+            var strTopDir = Path.GetFullPath(mServerTopDirArr[mSessionDict[nSessionId].CurrentShareNo]).TrimEnd(Path.DirectorySeparatorChar);
+            var strFullPath = Path.GetFullPath(strPath).TrimEnd(Path.DirectorySeparatorChar);
+            return strFullPath == strTopDir || strFullPath.StartsWith(strTopDir + Path.DirectorySeparatorChar);
+        }
+
         private class SessionInfo
         {
+            public int CurrentShareNo { get; set; }
+
             public string CurrentDir { get; set; }
 
             public List<string> FileNames { get; set; }

@@ -267,7 +267,7 @@ namespace Valsanex.FileCommunicator
             int nCompleteCnt = 0;
             int nRemoveCnt;
             var groupQueue = new List<GroupQueueItem>();
-            Func<int, GroupQueueItem> getGroupQueueItem = idx => groupQueue.Where(item => item.FileIdx == idx).FirstOrDefault();
+            Func<int, GroupQueueItem> getGroupQueueItem = idx => { lock (groupQueue) return groupQueue.Where(item => item.FileIdx == idx).FirstOrDefault(); };
             for (int downloadFileIdx = 0; downloadFileIdx < downloadFileCnt; ++downloadFileIdx)
             {
                 nTotalDownloadSize += GroupQueueItem.RemoveFinishedItem(groupQueue, out nRemoveCnt);
@@ -278,6 +278,13 @@ namespace Valsanex.FileCommunicator
                     if (fileInfo.IsGroupParent)
                     {
                         int nFileIdx = downloadFileIdx;
+                        lock (groupQueue)
+                        {
+                            groupQueue.Add(new GroupQueueItem()
+                            {
+                                FileIdx = downloadFileIdx,
+                            });
+                        }
                         GetDownloadGroupData(nFileIdx, fileInfoList.Select(info => info.FileName).ToList(),
                             (fileIdx, fileNames, groupData) =>
                             {
@@ -302,10 +309,6 @@ namespace Valsanex.FileCommunicator
                             {
                                 getGroupQueueItem((int)param).Exception = ex;
                             });
-                        groupQueue.Add(new GroupQueueItem()
-                        {
-                            FileIdx = downloadFileIdx,
-                        });
                         while (groupQueue.Count > 10)
                         {
                             System.Threading.Thread.Sleep(10);
@@ -677,6 +680,7 @@ namespace Valsanex.FileCommunicator
             {
                 long nTotalDownloadSize = 0;
                 nRemoveCnt = 0;
+                lock (groupQueue)
                 for (int nQueueIdx = groupQueue.Count - 1; nQueueIdx >= 0; nQueueIdx--)
                 {
                     if (groupQueue[nQueueIdx].Exception != null)
