@@ -120,7 +120,7 @@ namespace Valsanex.FileCommunicator
             var fileNames = new List<string>();
             var sendBytes = new byte[5];
             sendBytes[0] = (byte)Command.GetFileNames;
-            global::System.Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
+            Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
             var responseBytes = mClient.Send(sendBytes, RETRY_CNT);
             var str = Encoding.UTF8.GetString(responseBytes);
             if (!string.IsNullOrEmpty(str))
@@ -135,7 +135,7 @@ namespace Valsanex.FileCommunicator
             List<string> strShareNames = new List<string>();
             var sendBytes = new byte[5];
             sendBytes[0] = (byte)Command.GetShareNames;
-            global::System.Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
+            Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
             var responseBytes = mClient.Send(sendBytes, RETRY_CNT);
             var str = Encoding.UTF8.GetString(responseBytes);
             if (!string.IsNullOrEmpty(str))
@@ -149,8 +149,8 @@ namespace Valsanex.FileCommunicator
         {
             var sendBytes = new byte[9];
             sendBytes[0] = (byte)Command.ChangeShareNo;
-            global::System.Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
-            global::System.Array.Copy(BitConverter.GetBytes(nShareNo), 0, sendBytes, 5, 4);
+            Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
+            Array.Copy(BitConverter.GetBytes(nShareNo), 0, sendBytes, 5, 4);
             var responseBytes = mClient.Send(sendBytes, RETRY_CNT);
             var str = Encoding.UTF8.GetString(responseBytes);
             var fileNames = new List<string>();
@@ -166,8 +166,8 @@ namespace Valsanex.FileCommunicator
             cannotAccess = false;
             var sendBytes = new byte[9];
             sendBytes[0] = (byte)Command.ChangeDir;
-            global::System.Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
-            global::System.Array.Copy(BitConverter.GetBytes(-1), 0, sendBytes, 5, 4);
+            Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
+            Array.Copy(BitConverter.GetBytes(-1), 0, sendBytes, 5, 4);
             var responseBytes = mClient.Send(sendBytes, RETRY_CNT);
             var str = Encoding.UTF8.GetString(responseBytes);
             if (str == "<<<NG>>>")
@@ -188,8 +188,8 @@ namespace Valsanex.FileCommunicator
             cannotAccess = false;
             var sendBytes = new byte[9];
             sendBytes[0] = (byte)Command.ChangeDir;
-            global::System.Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
-            global::System.Array.Copy(BitConverter.GetBytes(nFileIdx), 0, sendBytes, 5, 4);
+            Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
+            Array.Copy(BitConverter.GetBytes(nFileIdx), 0, sendBytes, 5, 4);
             var responseBytes = mClient.Send(sendBytes, RETRY_CNT);
             var str = Encoding.UTF8.GetString(responseBytes);
             if (str == "<<<NG>>>")
@@ -277,7 +277,6 @@ namespace Valsanex.FileCommunicator
                 {
                     if (fileInfo.IsGroupParent)
                     {
-                        int nFileIdx = downloadFileIdx;
                         lock (groupQueue)
                         {
                             groupQueue.Add(new GroupQueueItem()
@@ -285,16 +284,16 @@ namespace Valsanex.FileCommunicator
                                 FileIdx = downloadFileIdx,
                             });
                         }
-                        GetDownloadGroupData(nFileIdx, fileInfoList.Select(info => info.FileName).ToList(),
+                        GetDownloadGroupData(downloadFileIdx, fileInfoList.Select(info => info.FileName).ToList(),
                             (fileIdx, fileNames, groupData) =>
                             {
                                 for (int nFileNameIdx = 0; nFileNameIdx < fileNames.Count; nFileNameIdx++)
                                 {
                                     var strDownloadPath = CombineDownloadPath(strDownloadDir, fileNames[nFileNameIdx]);
                                     var strDirPath = Path.GetDirectoryName(strDownloadPath);
-                                    if (!System.IO.Directory.Exists(strDirPath))
+                                    if (!Directory.Exists(strDirPath))
                                     {
-                                        System.IO.Directory.CreateDirectory(strDirPath);
+                                        Directory.CreateDirectory(strDirPath);
                                     }
                                     using (var stream = new FileStream(strDownloadPath, FileMode.CreateNew, FileAccess.Write, FileShare.Read))
                                     {
@@ -357,9 +356,9 @@ namespace Valsanex.FileCommunicator
                     };
                     string strDownloadPath = CombineDownloadPath(strDownloadDir, fileInfo.FileName);
                     var strDirPath = Path.GetDirectoryName(strDownloadPath);
-                    if (!System.IO.Directory.Exists(strDirPath))
+                    if (!Directory.Exists(strDirPath))
                     {
-                        System.IO.Directory.CreateDirectory(strDirPath);
+                        Directory.CreateDirectory(strDirPath);
                     }
                     using (var stream = new FileStream(strDownloadPath, FileMode.CreateNew, FileAccess.Write, FileShare.Read))
                     {
@@ -436,9 +435,9 @@ namespace Valsanex.FileCommunicator
             var strNamesBytes = Encoding.UTF8.GetBytes(strNames);
             var sendBytes = new byte[9 + strNamesBytes.Length];
             sendBytes[0] = (byte)Command.CheckUploadFiles;
-            global::System.Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
-            global::System.Array.Copy(BitConverter.GetBytes(strNamesBytes.Length), 0, sendBytes, 5, 4);
-            global::System.Array.Copy(strNamesBytes, 0, sendBytes, 9, strNamesBytes.Length);
+            Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
+            Array.Copy(BitConverter.GetBytes(strNamesBytes.Length), 0, sendBytes, 5, 4);
+            Array.Copy(strNamesBytes, 0, sendBytes, 9, strNamesBytes.Length);
             var responseBytes = mUploadClient.Send(sendBytes, RETRY_CNT);
             return BitConverter.ToInt32(responseBytes, 0);
         }
@@ -455,7 +454,7 @@ namespace Valsanex.FileCommunicator
             {
                 nFileIdx++;
                 var fileSize = new FileInfo(strFilePath).Length;
-                var nBlockCnt = (int)Decimal.Ceiling(fileSize / new Decimal(BLOCK_SIZE));
+                var nBlockCnt = (int)decimal.Ceiling((decimal)fileSize / BLOCK_SIZE);
                 SetUploadFileName(fileNames[nFileIdx], nBlockCnt);
                 var uploadFinished = new bool[nBlockCnt];
                 var uploadSize = new int[nBlockCnt];
@@ -491,7 +490,7 @@ namespace Valsanex.FileCommunicator
                         if (nReadSize < blockBytes.Length)
                         {
                             var work = new byte[nReadSize];
-                            global::System.Array.Copy(blockBytes, 0, work, 0, nReadSize);
+                            Array.Copy(blockBytes, 0, work, 0, nReadSize);
                             blockBytes = work;
                         }
                         uploadSize[nBlockIdx] = blockBytes.Length;
@@ -544,12 +543,12 @@ namespace Valsanex.FileCommunicator
         {
             var sendBytes = new byte[9 + 4 * nFileIdxArr.Length];
             sendBytes[0] = (byte)Command.DeleteFile;
-            global::System.Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
-            global::System.Array.Copy(BitConverter.GetBytes(nFileIdxArr.Length), 0, sendBytes, 5, 4);
+            Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
+            Array.Copy(BitConverter.GetBytes(nFileIdxArr.Length), 0, sendBytes, 5, 4);
             int nOffset = 9;
             foreach(var nFileIdx in nFileIdxArr)
             {
-                global::System.Array.Copy(BitConverter.GetBytes(nFileIdx), 0, sendBytes, nOffset, 4);
+                Array.Copy(BitConverter.GetBytes(nFileIdx), 0, sendBytes, nOffset, 4);
                 nOffset += 4;
             }
             var responseBytes = mUploadClient.Send(sendBytes, RETRY_CNT);
@@ -561,9 +560,9 @@ namespace Valsanex.FileCommunicator
             var dirBytes = Encoding.UTF8.GetBytes(Program.JoinString(strDirNames, ";"));
             var sendBytes = new byte[9 + dirBytes.Length];
             sendBytes[0] = (byte)Command.CreateDir;
-            global::System.Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
-            global::System.Array.Copy(BitConverter.GetBytes(dirBytes.Length), 0, sendBytes, 5, 4);
-            global::System.Array.Copy(dirBytes, 0, sendBytes, 9, dirBytes.Length);
+            Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
+            Array.Copy(BitConverter.GetBytes(dirBytes.Length), 0, sendBytes, 5, 4);
+            Array.Copy(dirBytes, 0, sendBytes, 9, dirBytes.Length);
             var responseBytes = mUploadClient.Send(sendBytes, RETRY_CNT);
             return BitConverter.ToInt32(responseBytes, 0);
         }
@@ -573,10 +572,10 @@ namespace Valsanex.FileCommunicator
             var nameBytes = Encoding.UTF8.GetBytes(strNewName);
             var sendBytes = new byte[13 + nameBytes.Length];
             sendBytes[0] = (byte)Command.Rename;
-            global::System.Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
-            global::System.Array.Copy(BitConverter.GetBytes(nFileIdx), 0, sendBytes, 5, 4);
-            global::System.Array.Copy(BitConverter.GetBytes(nameBytes.Length), 0, sendBytes, 9, 4);
-            global::System.Array.Copy(nameBytes, 0, sendBytes, 13, nameBytes.Length);
+            Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
+            Array.Copy(BitConverter.GetBytes(nFileIdx), 0, sendBytes, 5, 4);
+            Array.Copy(BitConverter.GetBytes(nameBytes.Length), 0, sendBytes, 9, 4);
+            Array.Copy(nameBytes, 0, sendBytes, 13, nameBytes.Length);
             var responseBytes = mUploadClient.Send(sendBytes, RETRY_CNT);
             return BitConverter.ToInt32(responseBytes, 0);
         }
@@ -600,8 +599,8 @@ namespace Valsanex.FileCommunicator
         {
             var sendBytes = new byte[9];
             sendBytes[0] = (byte)Command.GetDownloadBlockCnt;
-            global::System.Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
-            global::System.Array.Copy(BitConverter.GetBytes(nFileIdx), 0, sendBytes, 5, 4);
+            Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
+            Array.Copy(BitConverter.GetBytes(nFileIdx), 0, sendBytes, 5, 4);
             var responseBytes = mClient.Send(sendBytes, RETRY_CNT);
             int nBlockCnt = BitConverter.ToInt32(responseBytes, 0);
             return nBlockCnt;
@@ -611,9 +610,9 @@ namespace Valsanex.FileCommunicator
         {
             var sendBytes = new byte[13];
             sendBytes[0] = (byte)Command.GetDownloadBlockData;
-            global::System.Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
-            global::System.Array.Copy(BitConverter.GetBytes(nFileIdx), 0, sendBytes, 5, 4);
-            global::System.Array.Copy(BitConverter.GetBytes(nBlockIdx), 0, sendBytes, 9, 4);
+            Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
+            Array.Copy(BitConverter.GetBytes(nFileIdx), 0, sendBytes, 5, 4);
+            Array.Copy(BitConverter.GetBytes(nBlockIdx), 0, sendBytes, 9, 4);
             mClient.SendAsync(sendBytes, nBlockIdx, sendCallback, onException, RETRY_CNT, false);
         }
 
@@ -621,8 +620,8 @@ namespace Valsanex.FileCommunicator
         {
             var sendBytes = new byte[9];
             sendBytes[0] = (byte)Command.GetDownloadGroupData;
-            global::System.Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
-            global::System.Array.Copy(BitConverter.GetBytes(nParentFileIdx), 0, sendBytes, 5, 4);
+            Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
+            Array.Copy(BitConverter.GetBytes(nParentFileIdx), 0, sendBytes, 5, 4);
             mClient.SendAsync(sendBytes, nParentFileIdx, (param, responseBytes) =>
             {
                 var fileNames = new List<string>();
@@ -637,7 +636,7 @@ namespace Valsanex.FileCommunicator
                     var nDataSize = BitConverter.ToInt32(responseBytes, offset);
                     offset += 4;
                     var bytes = new byte[nDataSize];
-                    global::System.Array.Copy(responseBytes, offset, bytes, 0, nDataSize);
+                    Array.Copy(responseBytes, offset, bytes, 0, nDataSize);
                     offset += nDataSize;
                     fileNames.Add(strAllFileNames[nFileIdx]);
                     groupData.Add(bytes);
@@ -651,10 +650,10 @@ namespace Valsanex.FileCommunicator
             var fileNameBytes = Encoding.UTF8.GetBytes(strFileName);
             var sendBytes = new byte[9 + fileNameBytes.Length + 4];
             sendBytes[0] = (byte)Command.SetUploadFileName;
-            global::System.Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
-            global::System.Array.Copy(BitConverter.GetBytes(fileNameBytes.Length), 0, sendBytes, 5, 4);
-            global::System.Array.Copy(fileNameBytes, 0, sendBytes, 9, fileNameBytes.Length);
-            global::System.Array.Copy(BitConverter.GetBytes(nBlockCnt), 0, sendBytes, 9 + fileNameBytes.Length, 4);
+            Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
+            Array.Copy(BitConverter.GetBytes(fileNameBytes.Length), 0, sendBytes, 5, 4);
+            Array.Copy(fileNameBytes, 0, sendBytes, 9, fileNameBytes.Length);
+            Array.Copy(BitConverter.GetBytes(nBlockCnt), 0, sendBytes, 9 + fileNameBytes.Length, 4);
             var responseBytes = mUploadClient.Send(sendBytes, RETRY_CNT);
             return BitConverter.ToInt32(responseBytes, 0);
         }
@@ -663,10 +662,10 @@ namespace Valsanex.FileCommunicator
         {
             var sendBytes = new byte[13 + blockBytes.Length];
             sendBytes[0] = (byte)Command.SetUploadBlockData;
-            global::System.Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
-            global::System.Array.Copy(BitConverter.GetBytes(nBlockIdx), 0, sendBytes, 5, 4);
-            global::System.Array.Copy(BitConverter.GetBytes(blockBytes.Length), 0, sendBytes, 9, 4);
-            global::System.Array.Copy(blockBytes, 0, sendBytes, 13, blockBytes.Length);
+            Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, sendBytes, 1, 4);
+            Array.Copy(BitConverter.GetBytes(nBlockIdx), 0, sendBytes, 5, 4);
+            Array.Copy(BitConverter.GetBytes(blockBytes.Length), 0, sendBytes, 9, 4);
+            Array.Copy(blockBytes, 0, sendBytes, 13, blockBytes.Length);
             mUploadClient.SendAsync(sendBytes, nBlockIdx, sendCallback, onException, RETRY_CNT, false);
         }
 
