@@ -124,7 +124,7 @@ namespace Valsanex.FileCommunicator
 
         private byte[] GetShareNames(byte[] reqBytes)
         {
-            var nSessionId = CheckSessionId(reqBytes, 1);
+            CheckSessionId(reqBytes, 1);
             string strShareNames = Program.JoinString(mShareNames, ";");
             return Encoding.UTF8.GetBytes(strShareNames);
         }
@@ -164,7 +164,7 @@ namespace Valsanex.FileCommunicator
             }
             else
             {
-                var strName = mSessionDict[nSessionId].FileNames[nIdx].ToString().Trim('<', '>');
+                var strName = mSessionDict[nSessionId].FileNames[nIdx].Trim('<', '>');
                 strNewDir = Path.Combine(mSessionDict[nSessionId].CurrentDir, strName);
             }
 
