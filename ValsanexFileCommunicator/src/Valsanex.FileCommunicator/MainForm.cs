@@ -675,9 +675,9 @@ Application.DoEvents();  // ないと progressBar表示が開始するときし�
                     Text = strTitle + " " + nFileIdx + "/" + nFileCnt + "ファイル完了。";
                     progressBarFile.Value = nFileIdx * 100 / nFileCnt;
 					Application.DoEvents();  // ないと progress bar表示が開始するときしか表示更新されない
-                }, ( nSavingBlockIdx, nBlockCnt, nTotalUploadSize, nTotalMsec ) =>
+                }, ( nSavingBlockIdx, nBlockCnt, nTotalDownloadSize, nTotalMsec ) =>
                 {
-                    ShowProgress( nSavingBlockIdx, nBlockCnt, nTotalUploadSize, nTotalMsec );
+                    ShowProgress( nSavingBlockIdx, nBlockCnt, nTotalDownloadSize, nTotalMsec );
 					Application.DoEvents();  // ないと progress bar表示が開始するときしか表示更新されない
                 } );
             }
