@@ -229,7 +229,7 @@ namespace Valsanex.FileCommunicator
             bytes[0] = (byte)Command.ChangeDir;
             Array.Copy(BitConverter.GetBytes(mClientSessionId), 0, bytes, 1, sizeof(int));
 
-            Array.Copy(BitConverter.GetBytes((int)-1), 0, bytes, 5, sizeof(int));
+            Array.Copy(BitConverter.GetBytes(-1), 0, bytes, 5, sizeof(int));
 
             bytes = mClient.Send(bytes, RETRY_CNT);
             var nameStr = Encoding.UTF8.GetString(bytes);
@@ -619,7 +619,7 @@ namespace Valsanex.FileCommunicator
                 {
                     for (int blockIdx = 0; blockIdx < nBlockCnt; blockIdx++)
                     {
-                        byte[] blockBytes = new byte[1024 * 1024];
+                        byte[] blockBytes = new byte[BLOCK_SIZE];
                         int blockSize = stream.Read(blockBytes, 0, blockBytes.Length);
                         if (blockSize < blockBytes.Length)
                         {
