@@ -73,6 +73,16 @@ namespace FileCommunicator.Tests
                 Assert.True(noAccess);
                 Assert.Null(client.ChangeDirTo("/../", out noAccess));
                 Assert.True(noAccess);
+
+                var port = TestServer.FreePort();
+                using (new FileServer(port, new[] { "Slashed" }, new[] { server.Share() + Path.DirectorySeparatorChar }, null))
+                {
+                    var slashed = new FileClient("localhost", port, ZipTcpClient.CompressionMethod.NoZip);
+                    bool isReadOnly;
+                    slashed.StartSession(null, null, out isReadOnly);
+                    Assert.Equal(new[] { "c" }, Names(slashed.ChangeDirToChild(0, out noAccess)));
+                    Assert.Equal(Names(top), Names(slashed.ChangeDirToParent(out noAccess)));
+                }
             }
         }
 

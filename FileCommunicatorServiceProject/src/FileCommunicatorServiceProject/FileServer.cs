@@ -168,7 +168,7 @@ namespace Valsanex.FileCommunicator
                 strNewDir = Path.Combine(mSessionDict[nSessionId].CurrentDir, strName);
             }
 
-            if (!strNewDir.StartsWith(mServerTopDirArr[mSessionDict[nSessionId].CurrentShareNo].TrimEnd('\\')))
+            if (!strNewDir.StartsWith(mServerTopDirArr[mSessionDict[nSessionId].CurrentShareNo].TrimEnd(Path.DirectorySeparatorChar)))
                 return Encoding.UTF8.GetBytes("<<<NG>>>");
 
             if (!Directory.Exists(strNewDir))
